@@ -1,0 +1,16 @@
+using System.ComponentModel;
+
+namespace Galretor.Utils
+{
+	public class ValidateFailedEventArgs : CancelEventArgs
+	{
+		private string m_strInvalidName;
+		/// <summary>
+		/// Name typed in the dialog's edit box that failed validation.
+		/// </summary>
+		public string InvalidName
+		{
+			get {return m_strInvalidName;}
+		}
+	}
+}
