@@ -5,9 +5,11 @@ using System.Security;
 
 internal class Module
 {
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public extern static void _com_issue_error(int param0);
+    public static void _com_issue_error(int param0)
+    {
+        Marshal.ThrowExceptionForHR(param0);
+    }
     [DllImport("OLEAUT32.DLL", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
     public extern static unsafe ushort* SysAllocString(ushort* param0);
     [DllImport("KERNEL32.DLL", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
@@ -28,7 +30,7 @@ internal class Module
     [DllImport("OLEAUT32.DLL", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
     public extern static unsafe void VariantInit(tagVARIANT* param0);
     [DllImport("USER32.dll", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
-    public extern static unsafe int SendMessageA(HWND__* param0, uint param1, uint param2, int param3);
+    public extern static unsafe int SendMessageA(HWND__* param0, uint param1, uint param2, IntPtr param3);
     [DllImport("SHELL32.dll", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
     public extern static unsafe int SHGetPathFromIDListA(_ITEMIDLIST* param0, sbyte* param1);
     [DllImport("KERNEL32.dll", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
@@ -256,12 +258,12 @@ internal class Module
     /// lpData carries a GCHandle to the dialog object; the handle must stay allocated for as long
     /// as the native dialog can call back, or Target cannot be resolved.
     /// </summary>
-    public static unsafe int BrowseCallbackProc(HWND__* hWnd, uint uMsg, int lParam, int lpData)
+    public static unsafe int BrowseCallbackProc(HWND__* hWnd, uint uMsg, IntPtr lParam, IntPtr lpData)
     {
         System.Runtime.InteropServices.GCHandle handle;
         IntPtr pointer;
         pointer = default(IntPtr);
-        pointer = new System.IntPtr(lpData);
+        pointer = lpData;
         handle = ((System.Runtime.InteropServices.GCHandle)(pointer));
         // The shell's lParam is passed on as the callback's lpData argument, so each message's own
         // payload reaches BrowseCallback.

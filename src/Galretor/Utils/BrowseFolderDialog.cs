@@ -51,7 +51,7 @@ namespace Galretor.Utils
 		/// lpData here is the message's lParam, not the registration data: for a selection change
 		/// it is the item, for a failed validation an ANSI string pointer.
 		/// </summary>
-		internal unsafe int BrowseCallback(HWND__ *hWnd, uint uMsg, int lpData)
+		internal unsafe int BrowseCallback(HWND__ *hWnd, uint uMsg, IntPtr lpData)
 		{
 			switch(uMsg)
 			{

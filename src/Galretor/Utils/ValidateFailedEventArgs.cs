@@ -5,6 +5,12 @@ namespace Galretor.Utils
 	public class ValidateFailedEventArgs : CancelEventArgs
 	{
 		private string m_strInvalidName;
+
+		public ValidateFailedEventArgs(string strInvalidName)
+		{
+			m_strInvalidName = strInvalidName;
+		}
+
 		/// <summary>
 		/// Name typed in the dialog's edit box that failed validation.
 		/// </summary>
