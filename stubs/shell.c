@@ -66,14 +66,13 @@ static int notify(Dialog *d, unsigned msg, intptr_t lParam)
 	return d->bi->lpfn ? d->bi->lpfn(d, msg, lParam, d->bi->lParam) : 0;
 }
 
-/* Selects the folder that name resolves to, a relative name under the root, when it exists inside
- * the root; without a pidlRoot every folder is inside. */
-static int select_folder(Dialog *d, const char *name)
+/* Selects the folder that path resolves to when it exists inside the root; without a pidlRoot
+ * every folder is inside. */
+static int select_folder(Dialog *d, const char *path)
 {
-	char path[PATH_MAX * 2], real[PATH_MAX];
+	char real[PATH_MAX];
 	struct stat st;
 	size_t n = strlen(d->root);
-	snprintf(path, sizeof path, "%s/%s", *name == '/' ? "" : d->root, name);
 	if (!realpath(path, real) || stat(real, &st) || !S_ISDIR(st.st_mode))
 		return 0;
 	if (d->bi->pidlRoot && strcmp(d->root, "/") && (strncmp(real, d->root, n) || (real[n] && real[n] != '/')))
@@ -88,7 +87,7 @@ static int select_folder(Dialog *d, const char *name)
 void *SHBrowseForFolderA(BROWSEINFOA *bi)
 {
 	Dialog d = { bi };
-	char line[PATH_MAX];
+	char line[PATH_MAX], path[PATH_MAX * 2];
 	if (bi->lpszTitle)
 		printf("%s\n", bi->lpszTitle), fflush(stdout);
 	if (bi->pidlRoot)
@@ -99,7 +98,9 @@ void *SHBrowseForFolderA(BROWSEINFOA *bi)
 	notify(&d, BFFM_INITIALIZED, 0);
 	while (fgets(line, sizeof line, stdin)) {
 		line[strcspn(line, "\r\n")] = 0;
-		if (*line && !select_folder(&d, line)) {
+		/* A typed name that is relative is taken under the root. */
+		snprintf(path, sizeof path, "%s/%s", *line == '/' ? "" : d.root, line);
+		if (*line && !select_folder(&d, path)) {
 			if (!(bi->ulFlags & BIF_VALIDATE) || notify(&d, BFFM_VALIDATEFAILEDA, (intptr_t)line))
 				continue;
 			return NULL;
