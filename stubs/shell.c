@@ -66,14 +66,20 @@ static int notify(Dialog *d, unsigned msg, intptr_t lParam)
 	return d->bi->lpfn ? d->bi->lpfn(d, msg, lParam, d->bi->lParam) : 0;
 }
 
+/* Resolves path into real when it names an existing folder. */
+static int resolve_folder(const char *path, char *real)
+{
+	struct stat st;
+	return realpath(path, real) && !stat(real, &st) && S_ISDIR(st.st_mode);
+}
+
 /* Selects the folder that path resolves to when it exists inside the root; without a pidlRoot
  * every folder is inside. */
 static int select_folder(Dialog *d, const char *path)
 {
 	char real[PATH_MAX];
-	struct stat st;
 	size_t n = strlen(d->root);
-	if (!realpath(path, real) || stat(real, &st) || !S_ISDIR(st.st_mode))
+	if (!resolve_folder(path, real))
 		return 0;
 	if (d->bi->pidlRoot && strcmp(d->root, "/") && (strncmp(real, d->root, n) || (real[n] && real[n] != '/')))
 		return 0;
@@ -139,14 +145,13 @@ static int ParseDisplayName(Object *self, void *hwnd, void *bc, uint16_t *name, 
 {
 	char utf8[PATH_MAX], real[PATH_MAX], *in = (char *)name, *out = utf8;
 	size_t inleft = 0, outleft = sizeof utf8 - 1;
-	struct stat st;
 	while (name[inleft / 2])
 		inleft += 2;
 	iconv_t cd = iconv_open("UTF-8", "UTF-16LE");
 	size_t done = iconv(cd, &in, &inleft, &out, &outleft);
 	iconv_close(cd);
 	*out = 0;
-	if (done == (size_t)-1 || !realpath(utf8, real) || stat(real, &st) || !S_ISDIR(st.st_mode))
+	if (done == (size_t)-1 || !resolve_folder(utf8, real))
 		return E_FILE_NOT_FOUND;
 	*pidl = make_pidl(real);
 	return 0;
