@@ -260,13 +260,7 @@ internal class Module
     /// </summary>
     public static unsafe int BrowseCallbackProc(HWND__* hWnd, uint uMsg, IntPtr lParam, IntPtr lpData)
     {
-        System.Runtime.InteropServices.GCHandle handle;
-        IntPtr pointer;
-        pointer = default(IntPtr);
-        pointer = lpData;
-        handle = ((System.Runtime.InteropServices.GCHandle)(pointer));
-        // The shell's lParam is passed on as the callback's lpData argument, so each message's own
-        // payload reaches BrowseCallback.
-        return ((Galretor.Utils.BrowseFolderDialog)(handle.Target)).BrowseCallback(hWnd, uMsg, lParam);
+        // The shell's lParam is passed on, so each message's own payload reaches BrowseCallback.
+        return ((Galretor.Utils.BrowseFolderDialog)GCHandle.FromIntPtr(lpData).Target).BrowseCallback(hWnd, uMsg, lParam);
     }
 }

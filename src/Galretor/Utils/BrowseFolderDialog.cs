@@ -48,22 +48,22 @@ namespace Galretor.Utils
 		public event Galretor.Utils.ValidateFailedEventHandler ValidateFailed;
 
 		/// <summary>
-		/// lpData here is the message's lParam, not the registration data: for a selection change
-		/// it is the item, for a failed validation an ANSI string pointer.
+		/// lParam is the message's own: for a selection change it is the item, for a failed
+		/// validation an ANSI string pointer.
 		/// </summary>
-		internal unsafe int BrowseCallback(HWND__ *hWnd, uint uMsg, IntPtr lpData)
+		internal unsafe int BrowseCallback(HWND__ *hWnd, uint uMsg, IntPtr lParam)
 		{
 			switch(uMsg)
 			{
 				case BFFM_INITIALIZED: OnInitialize(hWnd);  break;
-				case BFFM_SELCHANGED: OnSelChanged(hWnd, lpData); break;
+				case BFFM_SELCHANGED: OnSelChanged(hWnd, lParam); break;
 				// Only the ANSI form of the validation message is handled, matching the ANSI
 				// browse call.
 				case BFFM_VALIDATEFAILEDA:
 				{
 					if(ValidateFailed != null)
 					{
-						ValidateFailedEventArgs e = new ValidateFailedEventArgs(Marshal.PtrToStringAnsi((IntPtr)lpData));
+						ValidateFailedEventArgs e = new ValidateFailedEventArgs(Marshal.PtrToStringAnsi(lParam));
 						ValidateFailed(this, e);
 						// Returning 1 keeps the dialog open after a rejected name; returning 0
 						// lets it close.
