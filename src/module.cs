@@ -6,43 +6,43 @@ using System.Security;
 internal class Module
 {
     [SuppressUnmanagedCodeSecurity]
-    public static void _com_issue_error(int param0)
+    public static void _com_issue_error(int hr)
     {
-        Marshal.ThrowExceptionForHR(param0);
+        Marshal.ThrowExceptionForHR(hr);
     }
     [DllImport("OLEAUT32.DLL", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
-    public extern static unsafe ushort* SysAllocString(ushort* param0);
+    public extern static unsafe ushort* SysAllocString(ushort* psz);
     [DllImport("KERNEL32.DLL", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
-    public extern static unsafe int InterlockedIncrement(int* param0);
+    public extern static unsafe int InterlockedIncrement(int* addend);
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public extern static unsafe sbyte* ConvertBstrToString(ushort* param0);
+    public extern static unsafe sbyte* ConvertBstrToString(ushort* bstr);
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public extern static unsafe void* @new(uint param0);
+    public extern static unsafe void* @new(uint size);
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public extern static unsafe void delete(void* param0);
+    public extern static unsafe void delete(void* p);
     [DllImport("OLEAUT32.DLL", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
-    public extern static unsafe void SysFreeString([In] ushort* param0);
+    public extern static unsafe void SysFreeString([In] ushort* bstr);
     [DllImport("OLEAUT32.dll", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
-    public extern static unsafe int VariantCopy(tagVARIANT* param0, tagVARIANT* param1);
+    public extern static unsafe int VariantCopy(tagVARIANT* pvarDest, tagVARIANT* pvarSrc);
     [DllImport("OLEAUT32.DLL", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
-    public extern static unsafe void VariantInit(tagVARIANT* param0);
+    public extern static unsafe void VariantInit(tagVARIANT* pvar);
     [DllImport("USER32.dll", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
-    public extern static unsafe int SendMessageA(HWND__* param0, uint param1, uint param2, IntPtr param3);
+    public extern static unsafe int SendMessageA(HWND__* hWnd, uint uMsg, uint wParam, IntPtr lParam);
     [DllImport("SHELL32.dll", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
-    public extern static unsafe int SHGetPathFromIDListA(_ITEMIDLIST* param0, sbyte* param1);
+    public extern static unsafe int SHGetPathFromIDListA(_ITEMIDLIST* pidl, sbyte* pszPath);
     [DllImport("KERNEL32.dll", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
-    public extern static unsafe void* LocalFree(void* param0);
+    public extern static unsafe void* LocalFree(void* hMem);
     [DllImport("KERNEL32.DLL", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
-    public extern static unsafe int InterlockedDecrement(int* param0);
+    public extern static unsafe int InterlockedDecrement(int* addend);
     [DllImport("SHELL32.dll", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
-    public extern static unsafe _ITEMIDLIST* SHBrowseForFolderA(_browseinfoA* param0);
+    public extern static unsafe _ITEMIDLIST* SHBrowseForFolderA(_browseinfoA* lpbi);
     [DllImport("SHELL32.dll", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
-    public extern static unsafe int SHGetDesktopFolder(IShellFolder** param0);
+    public extern static unsafe int SHGetDesktopFolder(IShellFolder** ppDesktop);
     [DllImport("SHELL32.dll", SetLastError = false, CallingConvention = CallingConvention.StdCall)]
-    public extern static unsafe int SHGetMalloc(IMalloc** param0);
+    public extern static unsafe int SHGetMalloc(IMalloc** ppMalloc);
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public extern static unsafe int InvokeNative(void* param0, uint param1, void* param2);
