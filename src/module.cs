@@ -153,7 +153,7 @@ internal class Module
                     delete(((void*)(buffer)));
                 }
 
-                delete(((void*)(data)));
+                delete(data);
             }
 
             return 0;
@@ -181,10 +181,10 @@ internal class Module
         // strings it owns are freed.
         if (((flags & 1) != 0))
         {
-            delete(((void*)(data)));
+            delete(data);
         }
 
-        return ((void*)(data));
+        return data;
     }
     public static unsafe ushort** GetWString(_bstr_t.Data_t* data)
     {
